@@ -246,6 +246,48 @@ namespace ODBPerm
                 m_strErrMsg = ex.Message;
             }
 
+            strQuery = @"CREATE PROCEDURE [dbo].[GetScanIDByNameExch]
+				( 
+					@SCAN_NAME	[nvarchar] (255) ='', 
+					@SCAN_TIME 	NVARCHAR(50) = NULL, 
+					@SPSERVERS NVARCHAR(1024) = NULL
+				) 
+				AS 
+				BEGIN 
+				SET NOCOUNT ON 
+					DECLARE @SCAN_ID INTEGER 
+					SELECT @SCAN_ID	= (SELECT TOP 1 SCAN_ID FROM dbo.tblScanODB WHERE SCAN_NAME = @SCAN_NAME) 
+					if @SCAN_ID is NULL 
+						BEGIN 
+							INSERT INTO dbo.tblScanODB
+								([SCAN_NAME],
+                                [SCAN_TIME],
+                                [SPSERVERS],
+                                [DC_ID])
+							VALUES ( 
+								@SCAN_NAME, 
+								@SCAN_TIME, 
+								@SPSERVERS,
+								0
+							)
+							SET @SCAN_ID = @@IDENTITY
+						END
+					ELSE
+					BEGIN
+						UPDATE dbo.tblScanODB SET SCAN_TIME = @SCAN_TIME, SPSERVERS= @SPSERVERS WHERE SCAN_ID = @SCAN_ID AND SCAN_NAME = @SCAN_NAME
+					END
+					SELECT @SCAN_ID
+				END";
+
+            try
+            {
+                ExecuteQuery(strQuery);
+            }
+            catch (Exception ex)
+            {
+                m_strErrMsg = ex.Message;
+            }
+
             strQuery = @"CREATE PROCEDURE [dbo].[sp_GetDCIDByNameODB]
 				( 
 					@DomainName	[nvarchar] (255) ='', 
@@ -308,7 +350,7 @@ namespace ODBPerm
 						END
 					ELSE
 					BEGIN
-						UPDATE dbo.tblSiteCollectionODB SET SPNAME = @SPNAME, TYPE= @TYPE WHERE SCAN_ID = @SCAN_ID
+						UPDATE dbo.tblSiteCollectionODB SET SPNAME = @SPNAME, TYPE= @TYPE WHERE SCAN_ID = @SCAN_ID AND SPNAME_ID = @SPNAME_ID
 					END
 					SELECT @SPNAME_ID
 				END";
@@ -709,6 +751,15 @@ namespace ODBPerm
                 strQuery += "[DC_IP_or_NAME][nchar](50) NOT NULL";
                 strQuery += ") END";
                 SqlCommand sqlcom = new SqlCommand(strQuery, m_SecuritySqlConnection);
+                sqlcom.ExecuteNonQuery();
+
+                strQuery = "IF  NOT EXISTS (SELECT * FROM sys.tables WHERE name = N'tblOwnerODB') BEGIN CREATE TABLE tblOwnerODB(";
+                strQuery += "[Owner_ID][int] IDENTITY(1,1) PRIMARY KEY,";
+                strQuery += "[SCAN_ID][int],";
+                strQuery += "[Owner_NAME][nvarchar](255) NULL,";
+                strQuery += "[TYPE][int]";
+                strQuery += ") END";
+                sqlcom = new SqlCommand(strQuery, m_SecuritySqlConnection);
                 sqlcom.ExecuteNonQuery();
 
                 strQuery = "IF  NOT EXISTS (SELECT * FROM sys.tables WHERE name = N'tblGroupMapODB') BEGIN CREATE TABLE tblGroupMapODB(";
