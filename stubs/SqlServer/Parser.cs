@@ -425,9 +425,9 @@ public class Parser(Engine engine, List<Token> tokens)
                 return value.V != null && rows.Any(x => x[0] != null && Engine.Compare(value, new Val(x[0], columns[0].Type)) == 0) != bNot;
             };
         }
-        string strOp = Next().Text;
-        if (bNot || strOp is not ("=" or "<>" or "!="))
+        if (bNot || Peek().Text is not ("=" or "<>" or "!="))
             throw Unsupported();
+        string strOp = Next().Text;
         var right = Expression();
         return (c, r) =>
         {

@@ -74,33 +74,36 @@ public class Session(Engine engine, Database database)
             o.Write(0);
             o.Write((ushort)((column.Nullable ? 0x01 : 0) | 0x08 | (column.Identity ? 0x10 : 0)));
             var type = column.Type;
-            switch (type.Kind)
+            if (type.Kind is ColType.NChar or ColType.NVarChar)
             {
-                case ColType.DateTime: o.Write((byte)0x6F); o.Write((byte)8); break;
-                case ColType.NChar:
-                case ColType.NVarChar:
-                    o.Write((byte)(type.Kind == ColType.NChar ? 0xEF : 0xE7));
-                    o.Write((ushort)(type.Length < 0 ? 0xFFFF : type.Length * 2));
-                    o.Write(s_collation);
-                    break;
-                default: o.Write((byte)0x26); o.Write((byte)Size(type)); break;
+                o.Write((byte)(type.Kind == ColType.NChar ? 0xEF : 0xE7));
+                o.Write((ushort)(type.Length < 0 ? 0xFFFF : type.Length * 2));
+                o.Write(s_collation);
             }
+            else if (column.Nullable)
+            {
+                o.Write((byte)(type.Kind == ColType.DateTime ? 0x6F : 0x26));
+                o.Write((byte)Size(type));
+            }
+            else
+                o.Write(type.Kind switch { ColType.DateTime => (byte)0x3D, ColType.BigInt => (byte)0x7F, ColType.SmallInt => (byte)0x34, _ => (byte)0x38 });
             BVarChar(o, column.Name);
         }
         foreach (var row in rows)
         {
             o.Write((byte)0xD1);
             for (int i = 0; i < columns.Count; i++)
-                WriteValue(o, columns[i].Type, row[i]);
+                WriteValue(o, columns[i].Type, row[i], columns[i].Nullable);
         }
         Done(0x11, rows.Count);
     }
 
-    static int Size(SqlType type) => type.Kind switch { ColType.BigInt => 8, ColType.SmallInt => 2, _ => 4 };
+    static int Size(SqlType type) => type.Kind switch { ColType.BigInt or ColType.DateTime => 8, ColType.SmallInt => 2, _ => 4 };
 
     static readonly DateTime s_epoch = new(1900, 1, 1);
 
-    static void WriteValue(BinaryWriter o, SqlType type, object? value)
+    // a NOT NULL int or datetime column has the fixed-length type, whose values come without a length
+    static void WriteValue(BinaryWriter o, SqlType type, object? value, bool bNullable)
     {
         if (type.Kind is ColType.NChar or ColType.NVarChar)
         {
@@ -121,16 +124,16 @@ public class Session(Engine engine, Database database)
             return;
         }
         if (value == null) { o.Write((byte)0); return; }
+        if (bNullable)
+            o.Write((byte)Size(type));
         if (value is DateTime d)
         {
-            o.Write((byte)8);
             o.Write((d - s_epoch).Days);
             o.Write((uint)Math.Round(d.TimeOfDay.TotalMilliseconds * 0.3));
             return;
         }
         long n = (long)value;
         int nSize = Size(type);
-        o.Write((byte)nSize);
         if (nSize == 8) o.Write(n); else if (nSize == 4) o.Write((int)n); else o.Write((short)n);
     }
 
