@@ -7,9 +7,8 @@ using System.Text;
 
 namespace SqlServerStandIn;
 
-public class Session(Engine engine, Database database)
+public class Session(Database database)
 {
-    public Engine Engine = engine;
     public Database Database = database, LoginDatabase = database;
     public long? Identity;
     public bool FmtOnly;
@@ -227,7 +226,7 @@ public class TdsServer
     {
         client.NoDelay = true;
         using var stream = client.GetStream();
-        var session = new Session(m_engine, m_engine.Databases["master"]);
+        var session = new Session(m_engine.Databases["master"]);
         try
         {
             while (true)
