@@ -166,11 +166,6 @@ public class Engine
             char c = s[i];
             int start = i;
             if (char.IsWhiteSpace(c)) { i++; continue; }
-            if (c == '-' && i + 1 < s.Length && s[i + 1] == '-')
-            {
-                while (i < s.Length && s[i] != '\n') i++;
-                continue;
-            }
             if ((c == 'N' || c == 'n') && i + 1 < s.Length && s[i + 1] == '\'')
                 c = s[++i];
             if (c == '\'' || c == '[' || c == '"')
@@ -195,7 +190,7 @@ public class Engine
             }
             else
             {
-                i += i + 1 < s.Length && (s[start..(i + 2)] is "<>" or "!=" or "<=" or ">=") ? 2 : 1;
+                i += i + 1 < s.Length && (s[start..(i + 2)] is "<>" or "!=") ? 2 : 1;
                 tokens.Add(new Token(TK.Sym, s[start..i]));
             }
         }
