@@ -958,6 +958,8 @@ namespace ODBPerm
             catch (Exception ex)
             {
                 m_strErrMsg = ex.Message;
+
+                WriteErrorLog(m_strErrMsg);
             }
         }
 
