@@ -172,7 +172,7 @@ namespace ODBPerm
                 SqlConnectionStringBuilder logStrBld = new SqlConnectionStringBuilder(strConnString);
                 if (!string.IsNullOrEmpty(logStrBld.Password))
                     logStrBld.Password = "****";
-                CSqlDataBase.WriteErrorLog(logStrBld.ConnectionString);
+                WriteErrorLog(logStrBld.ConnectionString);
 
                 m_SecuritySqlConnection
                    = new SqlConnection(strConnString);
@@ -1157,8 +1157,6 @@ namespace ODBPerm
         {
             try
             {
-                bool bSuccess = false;
-
                 SqlBulkCopy sqlWrite = new SqlBulkCopy(m_SecuritySqlConnection);
 
                 if (m_nQueryTimeOut < 60)
@@ -1174,9 +1172,7 @@ namespace ODBPerm
                 sqlWrite.DestinationTableName = strTableName;
 
                 sqlWrite.WriteToServer(objDtTable);
-                bSuccess = true;
-              
-                return bSuccess;
+                return true;
             }
             catch (Exception)
             {
