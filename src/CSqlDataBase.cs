@@ -1181,7 +1181,7 @@ namespace ODBPerm
             return false;
         }
 
-        public void SQLBulkInsertion(DataTable m_Foldertable, DataTable m_FileTable, ref bool bFileTableSuccess, ref bool bFolderTableSuccess)
+        public void SQLBulkInsertion(DataTable objFolderTable, DataTable objFileTable, ref bool bFileTableSuccess, ref bool bFolderTableSuccess)
         {
             try
             {
@@ -1215,17 +1215,17 @@ namespace ODBPerm
                 sqlWrite.ColumnMappings.Add(19, 19);
                 sqlWrite.ColumnMappings.Add(20, 20);
 
-                if (m_FileTable != null)
+                if (objFileTable != null)
                 {
                     sqlWrite.DestinationTableName = "tblItemODB";
-                    sqlWrite.WriteToServer(m_FileTable);
+                    sqlWrite.WriteToServer(objFileTable);
                     bFileTableSuccess = true;
                 }
 
-                if (m_Foldertable != null)
+                if (objFolderTable != null)
                 {
                     sqlWrite.DestinationTableName = "tblContainerODB";
-                    sqlWrite.WriteToServer(m_Foldertable);
+                    sqlWrite.WriteToServer(objFolderTable);
                     bFolderTableSuccess = true;
                 }
             }
