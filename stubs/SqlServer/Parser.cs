@@ -15,14 +15,14 @@ public class Parser(Engine engine, List<Token> tokens)
 
     Token Peek(int k = 0) => tokens[Math.Min(m_nPos + k, tokens.Count - 1)];
     Token Next() => tokens[m_nPos < tokens.Count - 1 ? m_nPos++ : m_nPos];
-    bool Is(string s, int k = 0) => Peek(k).Kind is TK.Word or TK.Sym && Peek(k).Text.Equals(s, StringComparison.OrdinalIgnoreCase);
+    bool Is(string s, int k = 0) => Peek(k).Kind is TokenKind.Word or TokenKind.Sym && Peek(k).Text.Equals(s, StringComparison.OrdinalIgnoreCase);
     bool Accept(string s) { if (!Is(s)) return false; m_nPos++; return true; }
     void Expect(string s) { if (!Accept(s)) throw Unsupported(); }
 
     SqlError Unsupported() =>
-        new(102, $"The SQL Server stand-in does not run this statement (near '{(Peek().Kind == TK.End ? "end of batch" : Peek().Text)}').");
+        new(102, $"The SQL Server stand-in does not run this statement (near '{(Peek().Kind == TokenKind.End ? "end of batch" : Peek().Text)}').");
 
-    string Name() => Peek().Kind is TK.Word or TK.Quoted ? Next().Text : throw Unsupported();
+    string Name() => Peek().Kind is TokenKind.Word or TokenKind.Quoted ? Next().Text : throw Unsupported();
 
     // [db].[schema].name, ..name or sys.name: the name, with sys. kept
     public string ObjectName()
@@ -57,7 +57,7 @@ public class Parser(Engine engine, List<Token> tokens)
     public List<Action<Ctx>> Batch()
     {
         var statements = new List<Action<Ctx>>();
-        while (Peek().Kind != TK.End)
+        while (Peek().Kind != TokenKind.End)
             if (!Accept(";"))
                 statements.Add(Statement());
         return statements;
@@ -70,7 +70,7 @@ public class Parser(Engine engine, List<Token> tokens)
             var block = new List<Action<Ctx>>();
             while (!Accept("END"))
                 if (!Accept(";"))
-                    block.Add(Peek().Kind == TK.End ? throw Unsupported() : Statement());
+                    block.Add(Peek().Kind == TokenKind.End ? throw Unsupported() : Statement());
             return c => block.ForEach(s => s(c));
         }
         if (Accept("IF"))
@@ -82,7 +82,7 @@ public class Parser(Engine engine, List<Token> tokens)
         }
         if (Accept("SET"))
         {
-            if (Peek().Kind == TK.Var)
+            if (Peek().Kind == TokenKind.Var)
             {
                 string strVar = Next().Text;
                 Expect("=");
@@ -96,7 +96,7 @@ public class Parser(Engine engine, List<Token> tokens)
         }
         if (Accept("DECLARE"))
         {
-            string strVar = Peek().Kind == TK.Var ? Next().Text : throw Unsupported();
+            string strVar = Peek().Kind == TokenKind.Var ? Next().Text : throw Unsupported();
             var type = Type();
             return c => c.Vars[strVar] = new Val(null, type);
         }
@@ -224,8 +224,8 @@ public class Parser(Engine engine, List<Token> tokens)
         for (int nDepth = 1; nDepth > 0;)
         {
             var token = Next();
-            if (token.Kind == TK.End) throw Unsupported();
-            if (token.Kind == TK.Sym) nDepth += token.Text == "(" ? 1 : token.Text == ")" ? -1 : 0;
+            if (token.Kind == TokenKind.End) throw Unsupported();
+            if (token.Kind == TokenKind.Sym) nDepth += token.Text == "(" ? 1 : token.Text == ")" ? -1 : 0;
         }
     }
 
@@ -233,7 +233,7 @@ public class Parser(Engine engine, List<Token> tokens)
     {
         string strProc = ObjectName();
         var args = new List<Expr>();
-        if (Peek().Kind is TK.Str or TK.Num or TK.Var || Is("NULL"))
+        if (Peek().Kind is TokenKind.Str or TokenKind.Num or TokenKind.Var || Is("NULL"))
             do args.Add(Expression()); while (Accept(","));
         return c =>
         {
@@ -308,7 +308,7 @@ public class Parser(Engine engine, List<Token> tokens)
         string strProc = ObjectName();
         var parameters = new List<Param>();
         bool bParenthesis = Accept("(");
-        while (Peek().Kind == TK.Var)
+        while (Peek().Kind == TokenKind.Var)
         {
             string strParam = Next().Text;
             var type = Type();
@@ -338,7 +338,7 @@ public class Parser(Engine engine, List<Token> tokens)
         {
             if (Accept("*"))
                 bStar = true;
-            else if (Peek().Kind == TK.Var && Is("=", 1))
+            else if (Peek().Kind == TokenKind.Var && Is("=", 1))
             {
                 string strVar = Next().Text;
                 Next();
@@ -441,19 +441,19 @@ public class Parser(Engine engine, List<Token> tokens)
         var token = Next();
         switch (token.Kind)
         {
-            case TK.Str:
+            case TokenKind.Str:
                 return (c, r) => new Val(token.Text, s_typeText);
-            case TK.Num:
+            case TokenKind.Num:
                 long nValue = long.Parse(token.Text);
                 return (c, r) => new Val(nValue, s_typeInt);
-            case TK.Var:
+            case TokenKind.Var:
                 if (token.Text.Equals("@@IDENTITY", StringComparison.OrdinalIgnoreCase))
                     return (c, r) => new Val(c.Session.Identity, s_typeBigInt);
                 if (token.Text.Equals("@@TRANCOUNT", StringComparison.OrdinalIgnoreCase))
                     return (c, r) => new Val(0L, s_typeInt);
                 return (c, r) => c.Vars.TryGetValue(token.Text, out var v) ? v
                     : throw new SqlError(137, $"Must declare the scalar variable \"{token.Text}\".");
-            case TK.Sym when token.Text == "(":
+            case TokenKind.Sym when token.Text == "(":
                 if (Is("SELECT"))
                 {
                     m_nPos--;
@@ -469,15 +469,15 @@ public class Parser(Engine engine, List<Token> tokens)
                 var inner = Expression();
                 Expect(")");
                 return inner;
-            case TK.Word when token.Text.Equals("NULL", StringComparison.OrdinalIgnoreCase):
+            case TokenKind.Word when token.Text.Equals("NULL", StringComparison.OrdinalIgnoreCase):
                 return (c, r) => new Val(null, s_typeInt);
-            case TK.Word when token.Text.Equals("COUNT", StringComparison.OrdinalIgnoreCase) && Is("("):
+            case TokenKind.Word when token.Text.Equals("COUNT", StringComparison.OrdinalIgnoreCase) && Is("("):
                 Expect("(");
                 Expect("*");
                 Expect(")");
                 return s_count;
-            case TK.Word:
-            case TK.Quoted:
+            case TokenKind.Word:
+            case TokenKind.Quoted:
                 m_nPos--;
                 string strColumn = Name();
                 return (c, r) =>

@@ -74,9 +74,9 @@ public class Ctx(Session session)
     public Dictionary<string, Val> Vars = new(StringComparer.OrdinalIgnoreCase);
 }
 
-public enum TK { Word, Quoted, Var, Str, Num, Sym, End }
+public enum TokenKind { Word, Quoted, Var, Str, Num, Sym, End }
 
-public record Token(TK Kind, string Text);
+public record Token(TokenKind Kind, string Text);
 
 public class Engine
 {
@@ -181,20 +181,20 @@ public class Engine
                     text.Append(s[i]);
                 }
                 i++;
-                tokens.Add(new Token(c == '\'' ? TK.Str : TK.Quoted, text.ToString()));
+                tokens.Add(new Token(c == '\'' ? TokenKind.Str : TokenKind.Quoted, text.ToString()));
             }
             else if (c == '@' || char.IsLetterOrDigit(c) || c == '_' || c == '#')
             {
                 while (i < s.Length && (char.IsLetterOrDigit(s[i]) || s[i] == '_' || s[i] == '@' || s[i] == '#' || s[i] == '$')) i++;
-                tokens.Add(new Token(c == '@' ? TK.Var : char.IsDigit(c) ? TK.Num : TK.Word, s[start..i]));
+                tokens.Add(new Token(c == '@' ? TokenKind.Var : char.IsDigit(c) ? TokenKind.Num : TokenKind.Word, s[start..i]));
             }
             else
             {
                 i += i + 1 < s.Length && (s[start..(i + 2)] is "<>" or "!=") ? 2 : 1;
-                tokens.Add(new Token(TK.Sym, s[start..i]));
+                tokens.Add(new Token(TokenKind.Sym, s[start..i]));
             }
         }
-        tokens.Add(new Token(TK.End, ""));
+        tokens.Add(new Token(TokenKind.End, ""));
         return tokens;
     }
 }

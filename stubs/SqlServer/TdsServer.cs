@@ -155,7 +155,7 @@ public class Session(Database database)
         if (nLength == 0) return null;
         if (type.Kind == ColType.DateTime)
             return s_epoch.AddDays(r.ReadInt32()).AddMilliseconds(Math.Round(r.ReadUInt32() / 0.3));
-        return nLength == 8 ? r.ReadInt64() : nLength == 4 ? (long)r.ReadInt32() : r.ReadInt16();
+        return nLength == 8 ? r.ReadInt64() : nLength == 4 ? r.ReadInt32() : r.ReadInt16();
     }
 
     // a bulk load: COLMETADATA, ROWs and DONE for the table that the last "insert bulk" named

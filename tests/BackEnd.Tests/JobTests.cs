@@ -11,7 +11,7 @@ using Xunit;
 
 namespace BackEnd.Tests;
 
-// The jobs of ../shared/jobs.md, through CSqlDataBase, against the SQL Server stand-in started in this process.
+// What CSqlDataBase does, from preparing the database to cleaning old records, against the SQL Server stand-in started in this process.
 public class JobTests
 {
     static readonly string s_strServer = "127.0.0.1," + new TdsServer().Start(0);
