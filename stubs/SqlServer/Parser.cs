@@ -134,7 +134,7 @@ public class Parser(Engine engine, List<Token> tokens)
                     foreach (var (strColumn, expr) in sets)
                     {
                         int i = table.Index(strColumn);
-                        row[i] = Engine.To(expr(c, new Row(table, row)).V, table.Columns[i].Type);
+                        row[i] = Engine.To(expr(c, new Row(table, row)).Value, table.Columns[i].Type);
                     }
                     table.Check(row, "UPDATE");
                 }
@@ -177,7 +177,7 @@ public class Parser(Engine engine, List<Token> tokens)
     {
         if (!c.Vars.TryGetValue(strVar, out var old))
             throw new SqlError(137, $"Must declare the scalar variable \"{strVar}\".");
-        c.Vars[strVar] = new Val(Engine.To(value.V, old.T), old.T);
+        c.Vars[strVar] = new Val(Engine.To(value.Value, old.Type), old.Type);
     }
 
     Action<Ctx> Insert()
@@ -212,7 +212,7 @@ public class Parser(Engine engine, List<Token> tokens)
                 int i = table.Index(columns[k]);
                 if (table.Columns[i].Identity)
                     throw new SqlError(544, $"Cannot insert explicit value for identity column in table '{table.Name}' when IDENTITY_INSERT is set to OFF.");
-                row[i] = Engine.To(values[k](c, null).V, table.Columns[i].Type);
+                row[i] = Engine.To(values[k](c, null).Value, table.Columns[i].Type);
             }
             table.Add(c.Session, row);
         };
@@ -237,7 +237,7 @@ public class Parser(Engine engine, List<Token> tokens)
             do args.Add(Expression()); while (Accept(","));
         return c =>
         {
-            var values = args.Select(a => a(c, null).V).ToList();
+            var values = args.Select(a => a(c, null).Value).ToList();
             if (strProc.Equals("sp_tablecollations_100", StringComparison.OrdinalIgnoreCase))
             {
                 // a row a column; the collation name (4th) is left NULL
@@ -256,7 +256,7 @@ public class Parser(Engine engine, List<Token> tokens)
             {
                 var param = proc.Params[i];
                 object? value = i < values.Count ? values[i]
-                    : param.Default != null ? param.Default(ctx, null).V
+                    : param.Default != null ? param.Default(ctx, null).Value
                     : throw new SqlError(201, $"Procedure or function '{proc.Name}' expects parameter '{param.Name}', which was not supplied.");
                 ctx.Vars[param.Name] = new Val(Engine.To(value, param.Type), param.Type);
             }
@@ -378,8 +378,8 @@ public class Parser(Engine engine, List<Token> tokens)
             return (table?.Columns ?? throw Unsupported(), source.Take(query.Top).Select(r => (object?[])r!.Clone()).ToList());
         if (query.Items.Any(i => i.Expr == s_count))
             return ([new Column("", s_typeInt)], [[(long)source.Count]]);
-        var columns = query.Items.Select(i => new Column("", i.Expr(c, table == null ? null : new Row(table, null)).T)).ToList();
-        var rows = source.Select(r => query.Items.Select(i => i.Expr(c, table == null ? null : new Row(table, r)).V).ToArray());
+        var columns = query.Items.Select(i => new Column("", i.Expr(c, table == null ? null : new Row(table, null)).Type)).ToList();
+        var rows = source.Select(r => query.Items.Select(i => i.Expr(c, table == null ? null : new Row(table, r)).Value).ToArray());
         if (query.Distinct)
             rows = rows.DistinctBy(r => string.Join("\u0001", r.Select(v => Convert.ToString(v)?.TrimEnd(' ').ToUpperInvariant())));
         return (columns, rows.Take(query.Top).ToList());
@@ -412,7 +412,7 @@ public class Parser(Engine engine, List<Token> tokens)
         {
             bool bIsNot = Accept("NOT");
             Expect("NULL");
-            return (c, r) => left(c, r).V == null != bIsNot;
+            return (c, r) => left(c, r).Value == null != bIsNot;
         }
         bNot = Accept("NOT");
         if (Accept("IN"))
@@ -422,7 +422,7 @@ public class Parser(Engine engine, List<Token> tokens)
             {
                 var value = left(c, r);
                 var (columns, rows) = Run(c, query);
-                return value.V != null && rows.Any(x => x[0] != null && Engine.Compare(value, new Val(x[0], columns[0].Type)) == 0) != bNot;
+                return value.Value != null && rows.Any(x => x[0] != null && Engine.Compare(value, new Val(x[0], columns[0].Type)) == 0) != bNot;
             };
         }
         if (bNot || Peek().Text is not ("=" or "<>" or "!="))
@@ -432,7 +432,7 @@ public class Parser(Engine engine, List<Token> tokens)
         return (c, r) =>
         {
             Val a = left(c, r), b = right(c, r);
-            return a.V != null && b.V != null && (Engine.Compare(a, b) == 0) == (strOp == "=");
+            return a.Value != null && b.Value != null && (Engine.Compare(a, b) == 0) == (strOp == "=");
         };
     }
 

@@ -11,7 +11,7 @@ public record SqlType(ColType Kind, int Length);   // Length in characters, -1 f
 
 public record Column(string Name, SqlType Type, bool Nullable = true, bool Identity = false);
 
-public record Val(object? V, SqlType T);
+public record Val(object? Value, SqlType Type);
 
 public class SqlError(int nNumber, string strMessage) : Exception(strMessage)
 {
@@ -150,11 +150,11 @@ public class Engine
     // compares as the default collation does: strings without case or trailing blanks, a string converted to the other side's type
     public static int Compare(Val a, Val b)
     {
-        if (a.V is string && b.V is not string) a = new Val(To(a.V, b.T), b.T);
-        if (b.V is string && a.V is not string) b = new Val(To(b.V, a.T), a.T);
-        if (a.V is string sa && b.V is string sb)
+        if (a.Value is string && b.Value is not string) a = new Val(To(a.Value, b.Type), b.Type);
+        if (b.Value is string && a.Value is not string) b = new Val(To(b.Value, a.Type), a.Type);
+        if (a.Value is string sa && b.Value is string sb)
             return string.Compare(sa.TrimEnd(' '), sb.TrimEnd(' '), StringComparison.OrdinalIgnoreCase);
-        return ((IComparable)a.V!).CompareTo(b.V);
+        return ((IComparable)a.Value!).CompareTo(b.Value);
     }
 
     public static List<Token> Lex(string s)
